@@ -1,4 +1,3 @@
-using HandyControl.Interactivity;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,5 +1,4 @@
 using Arduino_COM_Commands;
-using HandyControl.Data;
 using System.Text.Json;
 
 namespace Arduino_COM_Commands

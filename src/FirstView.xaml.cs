@@ -1,4 +1,4 @@
-using ClsEspProtocol;
+using static Arduino_COM_Commands.ClsEspProtocol;
 using System.Threading;
 using System.Windows;
 

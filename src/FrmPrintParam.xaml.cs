@@ -1,5 +1,4 @@
-using ClsEspProtocol;
-using MG232Link;
+using static Arduino_COM_Commands.ClsEspProtocol;
 using System;
 using System.Windows;
 

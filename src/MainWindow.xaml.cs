@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ClsEspProtocol;
+using static Arduino_COM_Commands.ClsEspProtocol;
 using Microsoft.Win32;
 using static Arduino_COM_Commands.ClsApplication;
 
