@@ -13,7 +13,7 @@ namespace EspBoard
         const byte ACK = 0x06;
         const byte NAK = 0x15;
         const int CHUNK_SIZE = 1024;
-        public const int DISCOVERY_PORT = 40000;
+        const int DISCOVERY_PORT = 40000;
 
         private readonly bool arduino;
         private readonly TcpListener listener;
@@ -126,7 +126,7 @@ namespace EspBoard
                         }
                     }
                 }
-                catch (Exception ex) when (ex is EndOfStreamException or IOException) { }
+                catch (IOException) { }
             }
         }
 
