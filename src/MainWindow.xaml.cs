@@ -80,6 +80,11 @@ public partial class MainWindow : Window
         protocol.SetIpConnection(TxtCnnIp.Text, actualPort);
     }
 
+    private void TxtCnn_LostFocus(object sender, RoutedEventArgs e)
+    {
+        SetDeviceConnection();
+    }
+
     private void protocol_Progress(object? sender, EventArgs e)
     {
         // The cast assumes ProgressArgs; any other EventArgs throws InvalidCastException.
