@@ -162,12 +162,10 @@ namespace Arduino_COM_Commands
         /// <summary>
         /// Write the network settings to the device
         /// </summary>
-        public async void WriteNetwork(byte[] buffer)
+        public async Task WriteNetwork(byte[] buffer)
         {
             // The exchange has two steps. First the command byte goes out and one reply is
             // awaited; only if that reply is non-null is the payload sent and a second reply read.
-            // Being async void, this returns to the caller at its first await, and the caller
-            // cannot await completion.
             const int READ_BUFFER_SIZE = 1024;
             byte[]? resp = null;
 
@@ -200,8 +198,8 @@ namespace Arduino_COM_Commands
         public async Task<byte[]> ReadConfig()
         {
             const int READ_BUFFER_SIZE = 1024;
-            // The loop repeats until this many bytes are collected. With full 1024-byte replies
-            // that is 8 rounds.
+            // The loop repeats until this many bytes are collected or the board stops answering.
+            // With full 1024-byte replies that is 8 rounds.
             int TotalBufferSize = 8192;
 
             byte[] resp = new byte[READ_BUFFER_SIZE];
@@ -220,7 +218,7 @@ namespace Arduino_COM_Commands
 
                 while (bytesRead < TotalBufferSize)
                 {
-                    // A failed send leaves the packet byte unchanged and the loop tries again.
+                    // A failed send ends the read; data keeps what has arrived.
                     if (await mySock.SendDataAsync(packet))
                     {
                         // After the first successful send, the request byte becomes ACK. Each
@@ -228,16 +226,17 @@ namespace Arduino_COM_Commands
                         packet[0] = ACK;
 
                         resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
-                        // A null reply adds nothing and the loop repeats the request.
-                        if (resp != null)
-                        {
-                            // Chunks are appended at bytesRead. A reply that would run past 8192
-                            // bytes throws IndexOutOfRangeException, which is not caught here.
-                            for (int bw = 0; bw < resp.Length; bw++)
-                                data[bw + bytesRead] = resp[bw];
-                            bytesRead += resp.Length;
-                        }
+                        // A null reply or a closed connection ends the read too.
+                        if (resp == null || resp.Length == 0)
+                            break;
+
+                        // Chunks are appended at bytesRead. Bytes past 8192 are dropped.
+                        for (int bw = 0; bw < resp.Length && bw + bytesRead < TotalBufferSize; bw++)
+                            data[bw + bytesRead] = resp[bw];
+                        bytesRead += resp.Length;
                     }
+                    else
+                        break;
                 }
                 TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
@@ -250,7 +249,7 @@ namespace Arduino_COM_Commands
         /// <summary>
         /// Write the program settings to the device
         /// </summary>
-        public async void WriteConfig(byte[] buffer)
+        public async Task WriteConfig(byte[] buffer)
         {
             // Same two-step exchange as WriteNetwork, using CMD_WRITE_CONFIG. The buffer is sent
             // whole, with no length check here.
@@ -315,7 +314,7 @@ namespace Arduino_COM_Commands
         /// <summary>
         /// Write the status to the device
         /// </summary>
-        public async void WriteStatus(byte[] buffer)
+        public async Task WriteStatus(byte[] buffer)
         {
             // Same two-step exchange as WriteNetwork, using CMD_WRITE_STATUS.
             const int READ_BUFFER_SIZE = 1024;

@@ -182,19 +182,20 @@ namespace Arduino_COM_Commands
             catch (Exception) { }
         }
 
-        public async Task WriteProgram()
+        public async Task<bool> WriteProgram()
         {
             try
             {
                 await mySock.ConnectAsync(ip, port);
-                if (!mySock.Connected) return;
+                if (!mySock.Connected) return false;
 
                 // The buffer length must be a multiple of 1024, because each packet copies exactly
                 // 1024 bytes.
-                _ = await WriteMultiplePackets(CMD_WRITE_PROG, prg.GetBuffer());
+                bool written = await WriteMultiplePackets(CMD_WRITE_PROG, prg.GetBuffer());
                 mySock.Disconnect();
+                return written;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         public async Task ReadBoardStatus()
@@ -239,7 +240,7 @@ namespace Arduino_COM_Commands
 
                 mySock.Disconnect();
             }
-            catch (Exception) { }
+            catch (Exception) { mySock.Disconnect(); }
         }
 
         public async Task RestartTcpStack()
@@ -477,7 +478,7 @@ namespace Arduino_COM_Commands
                         if (resp[0] != ACK)
                             throw new Exception($"ACK NOT RECEVIED - {offset} / {bin.Length}");
 
-                        offset += 1024;
+                        offset += send_bytes;
 
                         if (this.Progress != null)
                         {
@@ -485,11 +486,14 @@ namespace Arduino_COM_Commands
                         }
                     }
                 }
+                else
+                    throw new Exception("SEND ERROR - Command");
             }
-            catch (Exception) { }
-            // This sits after the catch, so the socket is closed on success and on every thrown
-            // failure.
-            mySock.Disconnect();
+            finally
+            {
+                // The socket is closed on success and on every failure, which reaches the caller.
+                mySock.Disconnect();
+            }
 
         }
 
@@ -667,8 +671,9 @@ namespace Arduino_COM_Commands
         /// <summary>
         /// Broadcasts one CMD_DISCOVERY byte and collects every reply that arrives before
         /// timeoutMs. Each datagram adds one entry, so a board answering twice is listed twice.
+        /// Returns null when the broadcast can't be sent (network error).
         /// </summary>
-        public async Task<List<UdpDiscoveryResponse>> DiscoverDevicesAsync(int timeoutMs = 1500)
+        public async Task<List<UdpDiscoveryResponse>?> DiscoverDevicesAsync(int timeoutMs = 1500)
         {
             var results = new List<UdpDiscoveryResponse>();
 
@@ -682,19 +687,29 @@ namespace Arduino_COM_Commands
                 // Broadcast destinazione
                 var target = new IPEndPoint(IPAddress.Broadcast, DISCOVERY_PORT);
                 byte[] packet = new byte[] { ClsEspProtocol.CMD_DISCOVERY }; // comando discovery
-                await udp.SendAsync(packet, packet.Length, target);
+                try
+                {
+                    await udp.SendAsync(packet, packet.Length, target);
+                }
+                catch (SocketException)
+                {
+                    return null;
+                }
 
                 // Ascolta risposte per N ms
                 var stopWatch = System.Diagnostics.Stopwatch.StartNew();
+                Task<UdpReceiveResult>? receiveTask = null;
                 while (stopWatch.ElapsedMilliseconds < timeoutMs)
                 {
-                    var receiveTask = udp.ReceiveAsync();
+                    // A receive still pending from the last round is awaited again, not replaced.
+                    receiveTask ??= udp.ReceiveAsync();
                     // Each wait lasts at most 500 ms, so the loop can run up to about 500 ms past
                     // timeoutMs.
                     var completed = await Task.WhenAny(receiveTask, Task.Delay(500));
                     if (completed == receiveTask)
                     {
                         var res = receiveTask.Result;
+                        receiveTask = null;
                         // Only SenderIP and Payload are filled here. ParsedData keeps its defaults
                         // until SetBuffer is called with Payload.
                         results.Add(new UdpDiscoveryResponse

@@ -21,8 +21,8 @@ namespace Arduino_COM_Commands
         {
             try
             {
-                // Created lazily. Disconnect nulls it, so each connection gets a fresh TcpClient,
-                // since a closed one cannot connect again.
+                // Created lazily. Disconnect nulls it, here too after a failed attempt, so each
+                // connection gets a fresh TcpClient, since a closed one cannot connect again.
                 if (client == null)
                 {
                     client = new TcpClient();
@@ -34,7 +34,11 @@ namespace Arduino_COM_Commands
 
                 return client.Connected;
             }
-            catch (Exception) { return false; }
+            catch (Exception)
+            {
+                Disconnect();
+                return false;
+            }
         }
 
         public void Disconnect()

@@ -48,10 +48,10 @@ namespace Arduino_COM_Commands
             // 1. Invocazione ASINCRONA (non blocca il thread principale)
             var message = await ClsApplication.protocol.DiscoverDevicesAsync(1500);
 
-            // 2. Gestione di eventuali errori di rete
+            // 2. Gestione di eventuali errori di rete: contano come una ricerca vuota
             if (message == null)
             {
-                return;
+                message = new List<UdpDiscoveryResponse>();
             }
 
             // 3. Esamina i risultati della risposta
@@ -95,10 +95,11 @@ namespace Arduino_COM_Commands
                         BtNext.Visibility = Visibility.Visible;
                         BtNext.Content = "Continua offline >";
                     }
-                });
 
-                if (tmrUdp != null)
-                    tmrUdp.Enabled = true;
+                    // On the UI thread, so BtNext_Click can't null or dispose the timer meanwhile.
+                    if (tmrUdp != null)
+                        tmrUdp.Enabled = true;
+                });
             }
         }
 

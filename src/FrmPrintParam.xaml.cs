@@ -57,12 +57,13 @@ namespace Arduino_COM_Commands
 
             try
             {
+                // Convert.ToChar throws when the box is empty, before anything is written, and the
+                // method returns false, which keeps the dialog open.
+                char separator = Convert.ToChar(TxtSeparatore.Text);
                 // 40 bytes, the same limit as MaxLength on TxtParamName.
                 esp.prg.torrito.parameters[index].Name = Utils.StringToBytes(TxtParamName.Text, 40, true);
                 esp.prg.torrito.parameters[index].Alignment = (byte)CmbAlign.SelectedIndex;
-                // Convert.ToChar throws when the box is empty. Name and alignment are already
-                // written by then, and the method returns false, which keeps the dialog open.
-                esp.prg.torrito.parameters[index].Separator = Convert.ToChar(TxtSeparatore.Text);
+                esp.prg.torrito.parameters[index].Separator = separator;
 
                 // Flags are rebuilt from zero, so any bit outside these five is cleared. For
                 // example, not printed plus title bold gives 0x01 | 0x02 = 0x03.
@@ -83,6 +84,7 @@ namespace Arduino_COM_Commands
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Inserire un carattere separatore.");
                 retValue = false;
             }
 

@@ -704,7 +704,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        await protocol.WriteProgram();
+        if (!await protocol.WriteProgram())
+        {
+            MessageBox.Show("Scrittura della configurazione non riuscita.");
+        }
 
         ProgressBar.Value = 0;
     }
@@ -744,7 +747,14 @@ public partial class MainWindow : Window
             {
                 var firmware = File.ReadAllBytes(openFileDialog.FileName);
 
-                await protocol.SendFirmwareOta(firmware);
+                try
+                {
+                    await protocol.SendFirmwareOta(firmware);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Aggiornamento firmware non riuscito: {ex.Message}");
+                }
 
                 ProgressBar.Value = 0;
             }
@@ -863,7 +873,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Cancelling leaves FileName empty and keeps the current logo. If Load throws, the preview is
-    /// not replaced.
+    /// not replaced and the error is shown.
     /// </summary>
     private void Label_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
@@ -882,6 +892,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            MessageBox.Show($"Impossibile caricare il logo: {ex.Message}");
         }
     }
 

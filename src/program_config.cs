@@ -155,9 +155,8 @@ namespace Arduino_COM_Commands
                 for (int i = 0; i < 40; i++)
                     header.row5[i] = prg[offset++];
 
-                // The header section takes 240 bytes: five 40-byte rows and the first 40 bytes of
-                // header.free.
-                for (int i = 0; i < 40; i++)
+                // Pads the header section to 256 bytes: five 40-byte rows, plus 56.
+                for (int i = 0; i < header.free.Length; i++)
                     header.free[i] = prg[offset++];
 
                 for (int i = 0; i < free.Length; i++)
@@ -280,7 +279,7 @@ namespace Arduino_COM_Commands
                 for (int i = 0; i < 40; i++)
                     prg[offset++] = header.row5[i];
 
-                for (int i = 0; i < 40; i++)
+                for (int i = 0; i < header.free.Length; i++)
                     prg[offset++] = header.free[i];
 
 

@@ -30,7 +30,7 @@ namespace Arduino_COM_Commands.Tests
             Assert.Equal(115200u, esp.prg.system.baudrate);
 
             esp.prg.system.printer_type = (byte)sys_config.EnumPrinterType.SATO;
-            await esp.WriteProgram();
+            Assert.True(await esp.WriteProgram());
             var check = new ClsEspProtocol();
             check.SetIpConnection("127.0.0.1", (ushort)board.Port);
             await check.ReadProgram();
@@ -119,7 +119,7 @@ namespace Arduino_COM_Commands.Tests
         }
 
         [Fact]
-        public async Task NoBoardListening_StatusSaysSo_AndReadProgramKeepsTheSettings()
+        public async Task NoBoardListening_StatusSaysSo_ReadKeepsTheSettings_WritesFail_AndABoardStartedLaterAnswers()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -130,12 +130,20 @@ namespace Arduino_COM_Commands.Tests
             esp.prg.system.baudrate = 57600;
             var before = esp.prg.GetBuffer();
 
+            await Assert.ThrowsAnyAsync<Exception>(() => esp.SendFirmwareOta(new byte[10]));
             await esp.ReadTorritoStatus();
             await esp.ReadProgram();
 
             Assert.False(esp.TorritoStatusAvailable);
             Assert.Equal("Connessione al controller non riuscita.", esp.TorritoStatusError);
             Assert.Equal(before, esp.prg.GetBuffer());
+            Assert.False(await esp.WriteProgram());
+
+            // The same object connects once the board is there.
+            var board = new ClsEspBoard(IPAddress.Loopback, port);
+            board.Start();
+            Assert.True(await esp.WriteProgram());
+            Assert.Equal(before, board.Program);
         }
 
         [Fact]
@@ -185,18 +193,46 @@ namespace Arduino_COM_Commands.Tests
             board.Start();
             var config = new byte[8192];
             new Random(3).NextBytes(config);
+            var protocol = new ClsArduinoComProtocol { IpAddress = "127.0.0.1", Port = (ushort)board.Port };
 
-            // WriteConfig is async void: the read is repeated until the write has landed.
-            new ClsArduinoComProtocol { IpAddress = "127.0.0.1", Port = (ushort)board.Port }.WriteConfig(config);
-            var reader = new ClsArduinoComProtocol { IpAddress = "127.0.0.1", Port = (ushort)board.Port };
-            var read = await reader.ReadConfig();
-            for (int i = 0; i < 50 && !read.SequenceEqual(config); i++)
+            await protocol.WriteConfig(config);
+
+            Assert.Equal(config, await protocol.ReadConfig());
+        }
+
+        [Fact]
+        public async Task ArduinoConfigRead_OfShortReplies_StopsAt8192Bytes_AndEndsWhenTheBoardCloses()
+        {
+            var config = new byte[9000];
+            new Random(4).NextBytes(config);
+
+            // The ninth reply of 1000 bytes runs past 8192.
+            Assert.Equal(config[..8192], await ReadConfigInRepliesOf(config, 1000));
+
+            var dropped = ReadConfigInRepliesOf(config[..2000], 1000);
+            Assert.Same(dropped, await Task.WhenAny(dropped, Task.Delay(5000)));
+            Assert.Equal(config[..2000], (await dropped)[..2000]);
+        }
+
+        /// <summary>
+        /// A board that answers each request byte with the next reply, then closes.
+        /// </summary>
+        private static async Task<byte[]> ReadConfigInRepliesOf(byte[] data, int replySize)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _ = Task.Run(async () =>
             {
-                await Task.Delay(20);
-                read = await reader.ReadConfig();
-            }
-
-            Assert.Equal(config, read);
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                for (int offset = 0; offset < data.Length; offset += replySize)
+                {
+                    await stream.ReadExactlyAsync(new byte[1]);
+                    await stream.WriteAsync(data.AsMemory(offset, Math.Min(replySize, data.Length - offset)));
+                }
+                listener.Stop();
+            });
+            return await new ClsArduinoComProtocol { IpAddress = "127.0.0.1", Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port }.ReadConfig();
         }
     }
 }

@@ -8,9 +8,9 @@ namespace Arduino_COM_Commands.Tests
         [Fact]
         public void SetBuffer_ReadsEachSectionAtItsOffset_AndGetBufferGivesTheSameBytes()
         {
-            // Every byte of the layout (4080 of 4096) is random; the tail stays zero.
+            // Every byte of the layout is random.
             var buffer = new byte[4096];
-            new Random(1).NextBytes(buffer.AsSpan(0, 4080));
+            new Random(1).NextBytes(buffer);
             "ESP-TEST\0"u8.ToArray().CopyTo(buffer, 0);
             buffer[45] = 2;                                             // system.printer_type
             new byte[] { 0x00, 0x4B, 0x00, 0x00 }.CopyTo(buffer, 48);   // system.baudrate, little-endian
