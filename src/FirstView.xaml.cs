@@ -45,23 +45,23 @@ namespace Arduino_COM_Commands
             if (tmrUdp != null)
                 tmrUdp.Enabled = false;
 
-            // 1. Invocazione ASINCRONA (non blocca il thread principale)
-            var message = await ClsApplication.protocol.DiscoverDevicesAsync(1500);
+            // Invocazione ASINCRONA (non blocca il thread principale)
+            var devices = await ClsApplication.protocol.DiscoverDevicesAsync(1500);
 
-            // 2. Gestione di eventuali errori di rete: contano come una ricerca vuota
-            if (message == null)
+            // Gestione di eventuali errori di rete: contano come una ricerca vuota
+            if (devices == null)
             {
-                message = new List<UdpDiscoveryResponse>();
+                devices = new List<UdpDiscoveryResponse>();
             }
 
-            // 3. Esamina i risultati della risposta
-            if (message.Count > 0)
+            // Esamina i risultati della risposta
+            if (devices.Count > 0)
             {
                 // Il dispositivo ha risposto correttamente!
                 udpSearchFailCounter = 0;
                 // Only the first device that answers is used. The timer is not restarted on
                 // success, so the search stops here.
-                var dev = message[0];
+                var dev = devices[0];
                 currentDevice = dev;
                 // The payload has to be parsed before Port and programNumber are read.
                 dev.ParsedData.SetBuffer(dev.Payload); // parse data from the package

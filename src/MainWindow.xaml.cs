@@ -809,7 +809,7 @@ public partial class MainWindow : Window
     /// The connection changes only when exactly one device answers; zero or several leave the
     /// current IP and port.
     /// </summary>
-    private async void Button_Click(object sender, RoutedEventArgs e)
+    private async void BtSearch_Click(object sender, RoutedEventArgs e)
     {
         var devices = await protocol.DiscoverDevicesAsync(1500);
 
@@ -875,7 +875,7 @@ public partial class MainWindow : Window
     /// Cancelling leaves FileName empty and keeps the current logo. If Load throws, the preview is
     /// not replaced and the error is shown.
     /// </summary>
-    private void Label_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void LbLoadLogo_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         try
         {
