@@ -35,7 +35,7 @@ namespace Arduino_COM_Commands
         public const byte CMD_READ_BUFFER = 0xAB;
         
 
-        // Sockect manager to the target device
+        // Socket manager to the target device
         public ClsSocketTcp mySock = new ClsSocketTcp();
 
         // Device IP address
@@ -61,22 +61,13 @@ namespace Arduino_COM_Commands
             // A command packet to read the EEPROM of the device
             byte[] packet = new byte[1] { CMD_READ_EEPROM };
 
-            long start = DateTime.Now.Ticks;
-
             // If the connection fails, resp stays null and is returned as such.
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
-                int bytesRead = 0;
-
                 if (await mySock.SendDataAsync(packet))
                 {
                     resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
-                    if (resp != null)
-                    {
-                        bytesRead += resp.Length;
-                    }
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             // Runs on every path, including after a failed ConnectAsync.
@@ -98,24 +89,15 @@ namespace Arduino_COM_Commands
             // A command packet to read the buffer of the device
             byte[] packet = new byte[1] { CMD_READ_BUFFER };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
-                int bytesRead = 0;
-          
                 for (int packNum = 0; packNum < 16; packNum++)
                 {
                     if (await mySock.SendDataAsync(packet))
                     {
                         resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
-                        if (resp != null)
-                        {
-                            bytesRead += resp.Length;
-                        }
                     }
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -137,21 +119,12 @@ namespace Arduino_COM_Commands
             // A command packet to read the network settings of the device
             byte[] packet = new byte[1] { CMD_READ_NETWORK };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
-                int bytesRead = 0;
-
                 if (await mySock.SendDataAsync(packet))
                 {
                     resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
-                    if (resp != null)
-                    {
-                        bytesRead += resp.Length;
-                    }
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -172,8 +145,6 @@ namespace Arduino_COM_Commands
             // A command packet to write the network settings to the device
             byte[] packet = new byte[1] { CMD_WRITE_NETWORK };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
                 if (await mySock.SendDataAsync(packet))
@@ -185,7 +156,6 @@ namespace Arduino_COM_Commands
                         if (await mySock.SendDataAsync(buffer))
                             resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -209,8 +179,6 @@ namespace Arduino_COM_Commands
 
             // A command packet to read configuration to the device
             byte[] packet = new byte[1] { CMD_READ_PROG };
-
-            long start = DateTime.Now.Ticks;
 
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
@@ -238,7 +206,6 @@ namespace Arduino_COM_Commands
                     else
                         break;
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -259,8 +226,6 @@ namespace Arduino_COM_Commands
             // A command packet to write configuration to the device
             byte[] packet = new byte[1] { CMD_WRITE_CONFIG };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
                 if (await mySock.SendDataAsync(packet))
@@ -270,7 +235,6 @@ namespace Arduino_COM_Commands
                         if (await mySock.SendDataAsync(buffer))
                             resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -289,21 +253,12 @@ namespace Arduino_COM_Commands
             // A command packet to read the status of the device
             byte[] packet = new byte[1] { CMD_READ_STATUS };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
-                int bytesRead = 0;
-
                 if (await mySock.SendDataAsync(packet))
                 {
                     resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
-                    if (resp != null)
-                    {
-                        bytesRead += resp.Length;
-                    }
                 }
-                TimeSpan elapsed = new TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -323,8 +278,6 @@ namespace Arduino_COM_Commands
             // A command packet to write the status to the device
             byte[] packet = new byte[1] { CMD_WRITE_STATUS };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
                 if (await mySock.SendDataAsync(packet))
@@ -334,7 +287,6 @@ namespace Arduino_COM_Commands
                         if (await mySock.SendDataAsync(buffer))
                             resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
             }
 
             mySock.Disconnect();
@@ -353,22 +305,12 @@ namespace Arduino_COM_Commands
             // A command packet to restart the network of the device
             byte[] packet = new byte[1] { 0xC0 };
 
-            long start = DateTime.Now.Ticks;
-
             if (await mySock.ConnectAsync(IpAddress, Port))
             {
-                int bytesRead = 0;
-
                 if (await mySock.SendDataAsync(packet))
                 {
                     resp = await mySock.GetDataAsync(READ_BUFFER_SIZE);
-                    if (resp != null)
-                    {
-                        bytesRead += resp.Length;
-                    }
                 }
-                TimeSpan elapsed = new System.TimeSpan(System.DateTime.Now.Ticks - start);
-
             }
 
             mySock.Disconnect();

@@ -425,7 +425,7 @@ namespace Arduino_COM_Commands
             public ProgressArgs(int current, int max)
             {
                 // For example, 2048 of 4096 gives 50. A max of zero gives infinity or NaN.
-                this.Percentage = ((float)current / (float)max) * 100f;
+                this.Percentage = ((float)current / max) * 100f;
             }
 
             public float Percentage { get; set; }

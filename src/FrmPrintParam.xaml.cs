@@ -44,7 +44,7 @@ namespace Arduino_COM_Commands
             TxtParamName.Text = Utils.BytesToString(esp.prg.torrito.parameters[index].Name, true, false);
             // Alignment is used directly as the combo index: 0 left, 1 centre, 2 right.
             CmbAlign.SelectedIndex = esp.prg.torrito.parameters[index].Alignment;
-            TxtSeparatore.Text = ((char)esp.prg.torrito.parameters[index].Separator).ToString();
+            TxtSeparatore.Text = esp.prg.torrito.parameters[index].Separator.ToString();
             ChkTitleBold.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x02) != 0);
             ChkValueBold.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x04) != 0);
             ChkTwolines.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x08) != 0);

@@ -860,9 +860,8 @@ public partial class MainWindow : Window
         var scheme = "https";
 
         var defaultPort = 443;
-        var port = defaultPort;
 
-        return $"{scheme}://{configuredHost}:{port}/";
+        return $"{scheme}://{configuredHost}:{defaultPort}/";
     }
 
     #region Logo conversion

@@ -443,7 +443,7 @@ namespace Arduino_COM_Commands
             ssid = Utils.StringToBytes("ESP ETH-232 WiFi", 32);
             password = Utils.StringToBytes("!EspPassword", 32);
             ipaddress = 0x00000000;
-            mask = (uint)0xFFFFFF00;
+            mask = 0xFFFFFF00;
             gateway = 0x00000000;
             flags = 0;
             MAC = new byte[6];
