@@ -303,7 +303,7 @@ namespace Arduino_COM_Commands
             byte[] resp = null;
 
             // A command packet to restart the network of the device
-            byte[] packet = new byte[1] { 0xC0 };
+            byte[] packet = new byte[1] { ClsEspProtocol.CMD_NETWORK_RESTART };
 
             if (await mySock.ConnectAsync(IpAddress, Port))
             {

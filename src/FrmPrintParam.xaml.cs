@@ -36,7 +36,7 @@ namespace Arduino_COM_Commands
         {
             // Bit 0x01 is inverted, because set means "do not print". The other bits are 0x02
             // title bold, 0x04 value bold, 0x08 two lines and 0x10 print separator.
-            if ((esp.prg.torrito.parameters[index].Flags & 0x01) == 0)
+            if ((esp.prg.torrito.parameters[index].Flags & (int)printer_jparam.EnumFlags.PRINT_DISABLE) == 0)
                 ChkStampa.IsChecked = true;
             else
                 ChkStampa.IsChecked = false;
@@ -45,10 +45,10 @@ namespace Arduino_COM_Commands
             // Alignment is used directly as the combo index: 0 left, 1 centre, 2 right.
             CmbAlign.SelectedIndex = esp.prg.torrito.parameters[index].Alignment;
             TxtSeparatore.Text = esp.prg.torrito.parameters[index].Separator.ToString();
-            ChkTitleBold.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x02) != 0);
-            ChkValueBold.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x04) != 0);
-            ChkTwolines.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x08) != 0);
-            ChkPrintSeparator.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (byte)0x10) != 0);
+            ChkTitleBold.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (int)printer_jparam.EnumFlags.PRINT_TITLE_BOLD) != 0);
+            ChkValueBold.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (int)printer_jparam.EnumFlags.PRINT_VALUE_BOLD) != 0);
+            ChkTwolines.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (int)printer_jparam.EnumFlags.PRINT_TWO_LINES) != 0);
+            ChkPrintSeparator.IsChecked = ((esp.prg.torrito.parameters[index].Flags & (int)printer_jparam.EnumFlags.PRINT_SEPARATOR) != 0);
         }
 
         public bool DatiCorretti()
@@ -69,15 +69,15 @@ namespace Arduino_COM_Commands
                 // example, not printed plus title bold gives 0x01 | 0x02 = 0x03.
                 byte flags = 0x00;
                 if (ChkStampa.IsChecked == false)
-                    flags |= (byte)1;
+                    flags |= (byte)printer_jparam.EnumFlags.PRINT_DISABLE;
                 if (ChkTitleBold.IsChecked == true)
-                    flags |= (byte)2;
+                    flags |= (byte)printer_jparam.EnumFlags.PRINT_TITLE_BOLD;
                 if (ChkValueBold.IsChecked == true)
-                    flags |= (byte)4;
+                    flags |= (byte)printer_jparam.EnumFlags.PRINT_VALUE_BOLD;
                 if (ChkTwolines.IsChecked == true)
-                    flags |= (byte)8;
+                    flags |= (byte)printer_jparam.EnumFlags.PRINT_TWO_LINES;
                 if (ChkPrintSeparator.IsChecked == true)
-                    flags |= (byte)0x10;
+                    flags |= (byte)printer_jparam.EnumFlags.PRINT_SEPARATOR;
                 esp.prg.torrito.parameters[index].Flags = flags;
 
                 retValue = true;

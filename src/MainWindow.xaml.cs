@@ -459,11 +459,11 @@ public partial class MainWindow : Window
         TxtMachineSN.Text = Utils.BytesToString(protocol.prg.http.machine_sn, true, false);
 
         // Bit positions here must match those used in ParseSystemData.
-        ChkSysSleep.IsChecked = (protocol.prg.system.flags & 0x0001) != 0;
+        ChkSysSleep.IsChecked = (protocol.prg.system.flags & (uint)sys_config.Flags.SYS_LIGHT_SLEEP_800) != 0;
 
         CmbPrinterType.SelectedIndex = protocol.prg.system.printer_type;
 
-        ChkPrintOverIP.IsChecked = (protocol.prg.system.printer_flags & 1) != 0;
+        ChkPrintOverIP.IsChecked = (protocol.prg.system.printer_flags & (uint)sys_config.PrinterFlags.PRINTER_USE_LAN) != 0;
 
         TxtBaudrate.Text = $"{protocol.prg.system.baudrate}";
 
@@ -472,7 +472,7 @@ public partial class MainWindow : Window
 
     private void SetNetworkData()
     {
-        ChkDhcpDisable.IsChecked = (protocol.prg.network.flags & 1) != 0;
+        ChkDhcpDisable.IsChecked = (protocol.prg.network.flags & (uint)network_config.Flags.DHCP_DISABLE) != 0;
 
         TxtSsid.Text = Utils.BytesToString(protocol.prg.network.ssid, true, false);
         TxtPassword.Text = Utils.BytesToString(protocol.prg.network.password, true, false);
@@ -488,9 +488,9 @@ public partial class MainWindow : Window
     private void SetHttpData()
     {
         // Bit 0 is HTTP on, bit 1 is SSL and bit 2 is authentication.
-        ChkHttpOn.IsChecked = (protocol.prg.http.flags & 1) != 0;
-        ChkHttpSSL.IsChecked = (protocol.prg.http.flags & 2) != 0;
-        ChkHttpAuth.IsChecked = (protocol.prg.http.flags & 4) != 0;
+        ChkHttpOn.IsChecked = (protocol.prg.http.flags & (uint)http_config.Flags.HTTP_CLIENT_ON) != 0;
+        ChkHttpSSL.IsChecked = (protocol.prg.http.flags & (uint)http_config.Flags.HTTP_CLIENT_SSL) != 0;
+        ChkHttpAuth.IsChecked = (protocol.prg.http.flags & (uint)http_config.Flags.HTTP_REQUIRE_AUTH) != 0;
 
         TxtHttpServer.Text = Utils.BytesToString(protocol.prg.http.server_endpoint, true, false);
         TxtHttpPort.Text = $"{protocol.prg.http.server_port}";
@@ -549,7 +549,7 @@ public partial class MainWindow : Window
         // Only bit 0 is rebuilt from the form. Any other bits read from the board are written back
         // as zero.
         uint flagsSys = 0;
-        if (ChkSysSleep.IsChecked == true) flagsSys |= 0x0001;
+        if (ChkSysSleep.IsChecked == true) flagsSys |= (uint)sys_config.Flags.SYS_LIGHT_SLEEP_800;
         protocol.prg.system.flags = flagsSys;
 
         // With no printer type selected, SelectedIndex -1 becomes 255 in the byte cast.
@@ -557,7 +557,7 @@ public partial class MainWindow : Window
 
         // Only bit 0 of printer_flags is kept.
         uint flags = 0;
-        if (ChkPrintOverIP.IsChecked == true) flags |= 1;
+        if (ChkPrintOverIP.IsChecked == true) flags |= (uint)sys_config.PrinterFlags.PRINTER_USE_LAN;
         protocol.prg.system.printer_flags = (byte)flags;
 
         protocol.prg.system.baudrate = Convert.ToUInt32(TxtBaudrate.Text);
@@ -573,7 +573,7 @@ public partial class MainWindow : Window
 
         // Only bit 0 (DHCP disabled) is kept.
         uint flagsDhcp = 0;
-        if (ChkDhcpDisable.IsChecked == true) flagsDhcp |= 1;
+        if (ChkDhcpDisable.IsChecked == true) flagsDhcp |= (uint)network_config.Flags.DHCP_DISABLE;
         protocol.prg.network.flags = flagsDhcp;
 
         protocol.prg.network.ssid = Utils.StringToBytes(TxtSsid.Text, 32, true);
@@ -588,9 +588,9 @@ public partial class MainWindow : Window
         // Bits 0, 1 and 2 are HTTP on, SSL and authentication, the same positions SetHttpData
         // reads; any higher bits are cleared.
         uint flagsHttp = 0;
-        if (ChkHttpOn.IsChecked == true) flagsHttp |= 1;
-        if (ChkHttpSSL.IsChecked == true) flagsHttp |= 2;
-        if (ChkHttpAuth.IsChecked == true) flagsHttp |= 4;
+        if (ChkHttpOn.IsChecked == true) flagsHttp |= (uint)http_config.Flags.HTTP_CLIENT_ON;
+        if (ChkHttpSSL.IsChecked == true) flagsHttp |= (uint)http_config.Flags.HTTP_CLIENT_SSL;
+        if (ChkHttpAuth.IsChecked == true) flagsHttp |= (uint)http_config.Flags.HTTP_REQUIRE_AUTH;
         protocol.prg.http.flags = flagsHttp;
 
         protocol.prg.http.server_endpoint = Utils.StringToBytes(TxtHttpServer.Text, 64, true);
@@ -630,7 +630,7 @@ public partial class MainWindow : Window
 
             param.Num = x;
 
-            if ((z.Flags & 1) != 0) param.Enable = false;
+            if ((z.Flags & (int)printer_jparam.EnumFlags.PRINT_DISABLE) != 0) param.Enable = false;
             else param.Enable = true;
 
             param.StringNome = Utils.BytesToString(z.Name, true, false);
@@ -640,16 +640,16 @@ public partial class MainWindow : Window
 
             param.StringFlags = "";
 
-            if ((z.Flags & 0x02) != 0) param.StringFlags += "A";
+            if ((z.Flags & (int)printer_jparam.EnumFlags.PRINT_TITLE_BOLD) != 0) param.StringFlags += "A";
             else param.StringFlags += "-";
 
-            if ((z.Flags & 0x04) != 0) param.StringFlags += "B";
+            if ((z.Flags & (int)printer_jparam.EnumFlags.PRINT_VALUE_BOLD) != 0) param.StringFlags += "B";
             else param.StringFlags += "-";
 
-            if ((z.Flags & 0x08) != 0) param.StringFlags += "C";
+            if ((z.Flags & (int)printer_jparam.EnumFlags.PRINT_TWO_LINES) != 0) param.StringFlags += "C";
             else param.StringFlags += "-";
 
-            if ((z.Flags & 0x10) != 0) param.StringFlags += "D";
+            if ((z.Flags & (int)printer_jparam.EnumFlags.PRINT_SEPARATOR) != 0) param.StringFlags += "D";
             else param.StringFlags += "-";
 
             ListParam.Add(param);
