@@ -81,7 +81,7 @@ namespace Arduino_COM_Commands
         /// Earlier replies are discarded. If the last send fails, the reply of an earlier round is
         /// returned; if the last read fails, the result is null.
         /// </summary>
-        public async Task<byte[]> readBuffer()
+        public async Task<byte[]> ReadBuffer()
         {
             const int READ_BUFFER_SIZE = 1024;
             byte[] resp = null;
